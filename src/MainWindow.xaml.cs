@@ -430,10 +430,9 @@ namespace NessusReport
 
             if (Valid)
             {
-                // The folder prompt here appears only when the save path is under
-                // Documents\NVAReports, which is not the NSS_Reports default checked in
-                // BtnStart_Click.
-                if (SavePath.Contains(Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\NVAReports\\"))
+                // As in BtnStart_Click, the folder prompt appears when the save path is under the
+                // default Documents\NSS_Reports folder.
+                if (SavePath.Contains(Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\NSS_Reports\\"))
                 {
                     System.Windows.Forms.FolderBrowserDialog dialog = new System.Windows.Forms.FolderBrowserDialog();
                     if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
@@ -481,9 +480,9 @@ namespace NessusReport
             }
             if (Valid)
             {
-                // The same NVAReports test as in BtnStartE2W_Click decides whether to ask for a
+                // The same NSS_Reports test as in BtnStartE2W_Click decides whether to ask for a
                 // folder.
-                if (SavePath.Contains(Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\NVAReports\\"))
+                if (SavePath.Contains(Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\NSS_Reports\\"))
                 {
                     System.Windows.Forms.FolderBrowserDialog dialog = new System.Windows.Forms.FolderBrowserDialog();
                     if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
@@ -540,16 +539,21 @@ namespace NessusReport
                     Encrypter.Decrypt(TemplatePath, decryptedPath);
                     TemplatePath = decryptedPath;
                 }
-                // Only the "xls" type produces output in this worker. Other values of Whichreport
-                // reach the success result without writing a report here.
+                // Every type writes the workbook; "both" and "nmap" then write the Word report,
+                // "nmap" with the ports of the Nmap file. The Word writer reports its path last.
+                // The order here is region, country, site, city. It differs from the order of the
+                // text boxes on screen, and CreateOpenXMLXLS receives it positionally.
+                string[] Locations = { RegionName, CountryName, SiteName, CityName };
+                OpenXMLExcel.CreateOpenXMLXLS(VDic, VulnerabilityList.vulnerableSystems, TemplatePath, FileName, sender, SavePath, WebInfoCheck, Locations);
                 switch (Whichreport)
                 {
                     case "xls":
-                        // The order here is region, country, site, city. It differs from the order
-                        // of the text boxes on screen, and CreateOpenXMLXLS receives it
-                        // positionally.
-                        string[] Locations = { RegionName, CountryName, SiteName, CityName };
-                        OpenXMLExcel.CreateOpenXMLXLS(VDic, VulnerabilityList.vulnerableSystems, TemplatePath, FileName, sender, SavePath, WebInfoCheck, Locations);
+                        break;
+                    case "nmap":
+                        NmapPorts = NmapXMLParse.ParseNmap(NmapSource);
+                        goto default;
+                    default:
+                        OpenXMLReport.CreateOpenXMLDoc(VDic, VulnerabilityList.vulnerableSystems, TemplatePath, NessusPath, ActivityCode, NmapPorts, sender, SavePath, IsNmapSelected);
                         break;
                 }
                 // e.Result holds either this localized success text or the caught exception. The

@@ -9,7 +9,7 @@ using WdColor = Microsoft.Office.Interop.Word.WdColor;
 
 namespace NessusReport.Styler
 {
-    internal class DocStyler
+    internal static class DocStyler
     {
         public static WdColor CovertWdColor(string inputColor)
         {
@@ -204,7 +204,7 @@ namespace NessusReport.Styler
         /// one, so the inserted AbstractNum has the same id as that last one. Last() throws on a
         /// newly created, empty part, so at least one AbstractNum must already exist.
         /// </summary>
-        public static Paragraph GeneratenumberingList(WordprocessingDocument document,
+        public static Paragraph GeneratenumberingList(this WordprocessingDocument document,
             VulnerabilityList vulnerabilities, int StartValue = 3, int start = 1)
         {
             Paragraph r = new Paragraph

@@ -1,12 +1,11 @@
 using System;
 using System.Linq;
 
-using DocumentFormat.OpenXml.Office2010.Excel;
 using DocumentFormat.OpenXml.Wordprocessing;
 
 namespace NessusReport.Styler
 {
-    class TableStyler
+    static class TableStyler
     {
         #region tabPror
 
@@ -14,7 +13,7 @@ namespace NessusReport.Styler
         /// Each call creates and adds a new properties element, so it should be called once per
         /// table.
         /// </summary>
-        public static TableProperties tabPror(Table table)
+        public static TableProperties tabPror(this Table table)
         {
             // Pct widths are in fiftieths of a percent, so 5000 means 100% and the table spans the
             // full text width between margins. Border Size is in eighths of a point, so 1 is 1/8

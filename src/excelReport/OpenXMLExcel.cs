@@ -148,9 +148,9 @@ namespace NessusReport.excelReport
                             Cell Country = new Cell();
                             Country = OpenXMLExcel.InsertCellInWorksheet("C", index, worksheetPart);
                             Country.CellValue = new CellValue(AdvParameters[1]);
-                            // This is stored as a number cell, so the country parameter should be
-                            // numeric text.
-                            Country.DataType = new EnumValue<CellValues>(CellValues.Number);
+                            // The country is a name, so it is stored as text like the other
+                            // location cells.
+                            Country.DataType = new EnumValue<CellValues>(CellValues.String);
                             Country.StyleIndex = 3;
 
                             //Destination IP

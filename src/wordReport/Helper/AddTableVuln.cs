@@ -8,7 +8,7 @@ using NessusReport.VulnClass;
 
 namespace NessusReport.wordReport.Helper
 {
-    class AddTableVuln
+    static class AddTableVuln
     {
         private const string Blue = "#4472c4";
         private const string White = "#ffffff";
@@ -18,7 +18,7 @@ namespace NessusReport.wordReport.Helper
         private static string mediumColor = "#ffc000";
         private static string lowColor = "#ffff00";
         private static string infoColor = "#668cff";
-        public static Table InsertTableVuln(Document doc, VulnerabilityList vulns)
+        public static Table InsertTableVuln(this Document doc, VulnerabilityList vulns)
         {
             Table table = new Table();
             // Border Size is in eighths of a point, so 1 means a hairline. A Pct width of 5000 is
@@ -137,7 +137,7 @@ namespace NessusReport.wordReport.Helper
         /// Produces one header row plus one row per finding, in collection order. An empty
         /// collection yields only the header.
         /// </summary>
-        public static Table InsertTableRemediation(ICollection<VulnerabilityList> vulnerabilities)
+        public static Table InsertTableRemediation(this ICollection<VulnerabilityList> vulnerabilities)
         {
             Table table = new Table();
             table.Append(new TableProperties(new OpenXmlElement[] { new TableBorders(new TopBorder { Val = BorderValues.Single, Size = 1 },

@@ -1,0 +1,26 @@
+using System.Windows;
+using NessusReport.Resources;
+
+namespace NessusReport.Utility
+{
+    public static class Utils
+    {
+        /// <summary>
+        /// Loads the saved language's strings into the application's resources, so that the report
+        /// code running on a worker thread finds them with Application.Current.FindResource.
+        /// </summary>
+        public static void SetLanguageDictionary()
+        {
+            Application.Current.Dispatcher.Invoke(() =>
+                LocUtil.ApplyDictionary(Application.Current.Resources, Properties.Settings.Default.Language));
+        }
+
+        /// <summary>
+        /// Quotes a path holding a space, e.g. C:\My Reports\a.docx becomes "C:\My Reports\a.docx".
+        /// </summary>
+        public static string AddQuotesIfRequired(string path)
+        {
+            return !string.IsNullOrEmpty(path) && path.Contains(" ") ? "\"" + path + "\"" : path;
+        }
+    }
+}
