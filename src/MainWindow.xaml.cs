@@ -531,7 +531,8 @@ namespace NessusReport
                 // A .tmpl template is decrypted to a .docx with the same base name in the same
                 // folder, for example C:\T\rep.tmpl becomes C:\T\rep.docx. TemplatePath is then
                 // repointed at the decrypted copy. The flag tells the completion handler to delete
-                // that copy.
+                // that copy, so it is set only when this run's template is a .tmpl.
+                isCryptedTemplate = false;
                 if (Path.GetExtension(TemplatePath).Equals(".tmpl"))
                 {
                     isCryptedTemplate = true;
