@@ -7,6 +7,9 @@ using NessusReport.VulnClass;
 using NessusReport.wordReport.Helper;
 using Xunit;
 
+// The readers fill one static dictionary of systems, as the program runs one report at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace NessusReport.Tests
 {
     public class NessusReaderTests
