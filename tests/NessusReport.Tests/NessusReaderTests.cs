@@ -7,7 +7,8 @@ using NessusReport.VulnClass;
 using NessusReport.wordReport.Helper;
 using Xunit;
 
-// The readers fill one static dictionary of systems, as the program runs one report at a time.
+// The readers fill one static dictionary of systems and WebParser one static cache, as the
+// program runs one report at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace NessusReport.Tests
