@@ -38,7 +38,8 @@ namespace NessusReport.HTTPConn
 
         /// <summary>
         /// Returns a one-entry dictionary keyed by PluginID. When the ID page has no content block
-        /// it falls back to link, a site-relative path such as one taken from search results.
+        /// it falls back to link, a site-relative path such as one taken from search results; when
+        /// that page has none either, the dictionary is empty.
         /// </summary>
         public static IDictionary<int, WebParser> TenableWebInfo(int PluginID, string link = "")
         {
@@ -48,14 +49,14 @@ namespace NessusReport.HTTPConn
             string description = "", solution = "", base_Score = "", vector_score = "",synopsis ="";
             HtmlNodeCollection t = null;
             t = doc.DocumentNode.SelectNodes("//div[@class='col-md-8']");
-            // If the fallback page also lacks the block, t stays null and the foreach below throws
-            // NullReferenceException.
             if (t == null)
             {
                 url = "https://www.tenable.com"+link;
                 doc = ConnHandler.CreateConnection(url);
                 t = doc.DocumentNode.SelectNodes("//div[@class='col-md-8']");
             }
+            // If the fallback page also lacks the block, the dictionary is returned empty.
+            if (t == null) return TenableParser;
             foreach (var plugInfo in t)
             {
                 HtmlNodeCollection node0 = plugInfo.ChildNodes;
@@ -157,9 +158,8 @@ namespace NessusReport.HTTPConn
                     vector_score = "N/A";
                 }
                 tenable = new WebParser(synopsis,description, solution, base_Score, vector_score);
-                // Add throws if the key exists, which cannot happen here unless the page has more
-                // than one col-md-8 block, since the dictionary was just cleared.
-                TenableParser.Add(PluginID, tenable);
+                // Set rather than added, as a page can hold more than one col-md-8 block.
+                TenableParser[PluginID] = tenable;
             }
             return TenableParser;
         }
@@ -171,10 +171,10 @@ namespace NessusReport.HTTPConn
         public static string GetTenableId(string description)
         {
             string Output = "", result = "";
-            // HtmlEncode escapes &, <, >, quotes and ' but does not URL-encode, so spaces and
-            // other characters in the query go through as they are.
-            string decode = HttpUtility.HtmlEncode(description);
-            string url = "https://www.tenable.com/plugins/search?q="+decode;
+            // The title is URL-encoded into the query, so &, #, + and quotes reach the search as
+            // they are.
+            string decode = description;
+            string url = "https://www.tenable.com/plugins/search?q="+HttpUtility.UrlEncode(decode);
             var doc = ConnHandler.CreateConnection(url);
             HtmlNodeCollection t = doc.DocumentNode.SelectNodes("//table[@class='table']");
             if (t == null)
@@ -189,14 +189,15 @@ namespace NessusReport.HTTPConn
                 if (decode.Contains("/"))
                 {
                     string[] sc = decode.Split(new string[] { "/" }, 2, StringSplitOptions.RemoveEmptyEntries);
-                    // With RemoveEmptyEntries a leading "/" leaves a single entry, so sc[1] throws
-                    // IndexOutOfRangeException.
-                    decode = sc[1].ToString();
+                    // With RemoveEmptyEntries a leading or trailing "/" leaves a single entry, which
+                    // is then the one kept.
+                    decode = sc.Last().ToString();
                 }
-                url = "https://www.tenable.com/plugins/search?q=" + decode;
+                url = "https://www.tenable.com/plugins/search?q=" + HttpUtility.UrlEncode(decode);
                 doc = ConnHandler.CreateConnection(url);
                 t = doc.DocumentNode.SelectNodes("//table[@class='table']");
             }
+            if (t == null) return result;
             foreach (var child in t)
             {
                 HtmlNodeCollection node0 = child.ChildNodes;
@@ -223,7 +224,8 @@ namespace NessusReport.HTTPConn
                                     // int.Parse throws if the first cell's text is not a plain
                                     // integer.
                                     dict1 = TenableWebInfo(int.Parse(Output), link);
-                                    result = dict1[int.Parse(Output)].Vector_score;
+                                    WebParser web;
+                                    if (dict1.TryGetValue(int.Parse(Output), out web)) result = web.Vector_score;
                                 }
                             }
                         }

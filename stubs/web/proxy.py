@@ -10,7 +10,8 @@ command line:
 
     {"plugins": {"<id>": {"name", "synopsis", "description", "solution",
                           "cvss3": {"base", "vector"}, "cvss2": {"base", "vector"},
-                          "link": "<path of its page when it is not /plugins/nessus/<id>>"}},
+                          "link": "<path of its page when it is not /plugins/nessus/<id>>",
+                          "see_also": ["<url>", ...]}},
      "cves": {"<id>": {"references": ["<url>", ...], "impact": "<tracker impact text>"}}}
 
 Usage: proxy.py DATA.json WORKDIR. It writes WORKDIR/ca.crt (the CA to trust) and then
@@ -69,6 +70,9 @@ def plugin_page(plugin):
     sections = "".join("<section><h4>%s</h4><p>%s</p></section>" % (title, html.escape(plugin.get(key, "")))
                        for title, key in (("Synopsis", "synopsis"), ("Description", "description"), ("Solution", "solution")))
     body = '<div class="col-md-8">' + sections + "</div>"
+    if "see_also" in plugin:
+        links = "".join("<p>%s</p>" % html.escape(url) for url in plugin["see_also"])
+        body += '<div class="col-md-8"><section><h4>See Also</h4>' + links + "</section></div>"
     for heading, key in (("CVSS v3.0", "cvss3"), ("CVSS v2.0", "cvss2")):
         if key in plugin:
             body += ('<h5 class="u-m-t-1">%s</h5><ul><li><strong>Base Score</strong><span>%s</span></li>'

@@ -25,6 +25,7 @@ namespace NessusReport.Tests
             Assert.Equal("Remove the service." + Environment.NewLine, legacy.Solution);
             Assert.Equal("0.0", legacy.Base_Score);
             Assert.Equal("N/A", legacy.Vector_score);
+            Assert.Empty(WebParser.TenableWebInfo(10003));
         }
 
         private static WebParser TenableWebInfo(int pluginId)
@@ -37,6 +38,8 @@ namespace NessusReport.Tests
         {
             Assert.Equal("CVSS:3.0/AV:N/AC:L/PR:N/UI:N/S:U/C:L/I:N/A:N", WebParser.GetTenableId("Web Server Banner"));
             Assert.Equal("", WebParser.GetTenableId("Web Server () Banner"));
+            Assert.Equal("", WebParser.GetTenableId("No Such Plugin"));
+            Assert.Equal("CVSS2#AV:L/AC:L/Au:N/C:P/I:P/A:P", WebParser.GetTenableId("Visual C++ Runtime & Libraries Detection"));
         }
 
         [Fact]
