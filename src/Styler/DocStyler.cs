@@ -54,10 +54,9 @@ namespace NessusReport.Styler
             // followed by this level's counter.
             Level level1 = new Level(new OpenXmlElement[]
             {
-                new NumberingFormat() { Val = NumberFormatValues.Decimal },
-                new LevelText() { Val = "%1.%2" },
                 new StartNumberingValue() { Val = start },
-                new StartOverrideNumberingValue() { Val = StartValue }
+                new NumberingFormat() { Val = NumberFormatValues.Decimal },
+                new LevelText() { Val = "%1.%2" }
             }) {LevelIndex = 1}; // Note level index is required.
 
             // AbstractNums elements must come before NumberingInstance elements, so chose first or last appropriately.
@@ -84,6 +83,8 @@ namespace NessusReport.Styler
             NumberingInstance numberingInstance1 = new NumberingInstance() {NumberID = numberId};
             AbstractNumId abstractNumId1 = new AbstractNumId() {Val = numberingID};
             numberingInstance1.Append(abstractNumId1);
+            // The start override of level 1 belongs to the instance, after its abstract id.
+            numberingInstance1.Append(new LevelOverride(new StartOverrideNumberingValue() {Val = StartValue}) {LevelIndex = 1});
             if (numberId == 1)
             {
                 // Append as last.
@@ -124,8 +125,7 @@ namespace NessusReport.Styler
         /// <summary>
         /// This reads the numbering part without a null check and calls Last() on its
         /// NumberingInstance elements, so it throws unless the part exists and already holds at
-        /// least one instance. The AbstractNum built here is never added to the part, and the
-        /// paragraph refers to the next instance id without creating that instance.
+        /// least one instance. It adds its AbstractNum and the instance the paragraph refers to.
         /// </summary>
         public static Paragraph GeneratenumberingListTest(WordprocessingDocument document,
             VulnerabilityList vulnerabilities, int StartValue = 3, int start = 1)
@@ -134,7 +134,7 @@ namespace NessusReport.Styler
             var numberingID = numberingPart.Numbering.Elements<AbstractNum>().Count() + 1;
             // The restartNumberingAfterBreak attribute is set in the w15 namespace. Word reads
             // that namespace only when it is declared on the numbering root.
-            AbstractNum abstractNum1 = new AbstractNum() {AbstractNumberId = (1)};
+            AbstractNum abstractNum1 = new AbstractNum() {AbstractNumberId = numberingID};
             var element = new OpenXmlAttribute("w15", "restartNumberingAfterBreak",
                 "http://schemas.microsoft.com/office/word/2012/wordml", "0");
             abstractNum1.SetAttribute(element);
@@ -171,13 +171,15 @@ namespace NessusReport.Styler
 
 
             level1.Append(startNumberingValue1);
-            level1.Append(startOverrideNumberingValue1);
             level1.Append(numberingFormat1);
             level1.Append(levelText1);
             level1.Append(levelJustification1);
             level1.Append(previousParagraphProperties1);
 
             abstractNum1.Append(level1);
+            numberingPart.Numbering.InsertAfter(abstractNum1, numberingPart.Numbering.Elements<AbstractNum>().LastOrDefault());
+            numberingPart.Numbering.InsertAfter(new NumberingInstance(new AbstractNumId() {Val = numberingID},
+                new LevelOverride(startOverrideNumberingValue1) {LevelIndex = 1}) {NumberID = NUmibID}, numberingPart.Numbering.Elements<NumberingInstance>().Last());
 
             numberingProperties1.Append(numberingLevelReference1);
             numberingProperties1.Append(numberingId1);
@@ -200,9 +202,8 @@ namespace NessusReport.Styler
 
 
         /// <summary>
-        /// This reuses the AbstractNumberId of the last AbstractNum instead of allocating a new
-        /// one, so the inserted AbstractNum has the same id as that last one. Last() throws on a
-        /// newly created, empty part, so at least one AbstractNum must already exist.
+        /// The new AbstractNum takes one more than the highest AbstractNumberId in the part, which
+        /// may be newly created and empty.
         /// </summary>
         public static Paragraph GeneratenumberingList(this WordprocessingDocument document,
             VulnerabilityList vulnerabilities, int StartValue = 3, int start = 1)
@@ -223,22 +224,21 @@ namespace NessusReport.Styler
                 element.Save(numberingPart);
             }
 
-            int numberingID = (int)numberingPart.Numbering.Elements<AbstractNum>().Last().AbstractNumberId;
+            int numberingID = numberingPart.Numbering.Elements<AbstractNum>().Select(a => (int)a.AbstractNumberId).DefaultIfEmpty(0).Max() + 1;
             Level level1 = new Level(new OpenXmlElement[]
                 {
-                    new NumberingFormat { Val = NumberFormatValues.Decimal },
-                    new LevelText { Val = "%1.%2" },
                     new StartNumberingValue { Val = start - (start - 1) },
-                    new StartOverrideNumberingValue { Val = StartValue }
+                    new NumberingFormat { Val = NumberFormatValues.Decimal },
+                    new LevelText { Val = "%1.%2" }
                 })
             { LevelIndex = 1 }; // Note level index is required.
 
             AbstractNum abstractNum1 = new AbstractNum(new OpenXmlElement[] { level1 }) { AbstractNumberId = numberingID };
-            AbstractNum lastAbstractNum = numberingPart.Numbering.Elements<AbstractNum>().Last();
+            AbstractNum lastAbstractNum = numberingPart.Numbering.Elements<AbstractNum>().LastOrDefault();
 
 
             // The new AbstractNum goes after the last existing one, so it still precedes every
-            // NumberingInstance.
+            // NumberingInstance; in an empty part it goes first.
             numberingPart.Numbering.InsertAfter(abstractNum1, lastAbstractNum);
 
 
@@ -248,13 +248,13 @@ namespace NessusReport.Styler
             NumberingInstance numberingInstance1 = new NumberingInstance() { NumberID = numberId };
             AbstractNumId abstractNumId1 = new AbstractNumId() { Val = numberingID };
             numberingInstance1.Append(abstractNumId1);
+            numberingInstance1.Append(new LevelOverride(new StartOverrideNumberingValue { Val = StartValue }) { LevelIndex = 1 });
 
 
 
-            // Last() throws when no NumberingInstance exists, so this path needs an instance made
-            // earlier, for example by ListPar.
-            NumberingInstance numberingInstance = numberingPart.Numbering.Elements<NumberingInstance>().Last();
-            numberingPart.Numbering.InsertAfter(numberingInstance1, numberingInstance);
+            // With no NumberingInstance yet, the new one goes right after the new AbstractNum.
+            NumberingInstance numberingInstance = numberingPart.Numbering.Elements<NumberingInstance>().LastOrDefault();
+            numberingPart.Numbering.InsertAfter(numberingInstance1, (OpenXmlElement)numberingInstance ?? abstractNum1);
 
 
             NumberingProperties numberingProperties1 = new NumberingProperties(new OpenXmlElement[]

@@ -2,13 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Validation;
 using DocumentFormat.OpenXml.Wordprocessing;
 using NessusReport.Replacer;
 using NessusReport.Styler;
 using NessusReport.VulnClass;
 using NessusReport.wordReport.Helper;
 using Xunit;
+using DW = DocumentFormat.OpenXml.Drawing.Wordprocessing;
 
 namespace NessusReport.Tests
 {
@@ -50,6 +53,8 @@ namespace NessusReport.Tests
                     Assert.Equal("Plugin 10001", heading.InnerText);
                     var numbering = doc.MainDocumentPart.NumberingDefinitionsPart.Numbering;
                     Assert.Equal(2, numbering.Elements<NumberingInstance>().Count());
+                    Assert.Equal(new uint[] { 1, 2 }, numbering.Elements<AbstractNum>().Select(a => (uint)a.AbstractNumberId.Value));
+                    Assert.Empty(new OpenXmlValidator().Validate(doc.MainDocumentPart.NumberingDefinitionsPart));
                     Assert.Equal(2, heading.ParagraphProperties.NumberingProperties.NumberingId.Val.Value);
 
                     var rows = table.Elements<TableRow>().ToList();
@@ -77,6 +82,34 @@ namespace NessusReport.Tests
                     Assert.DoesNotContain("{nmap}", texts);
                     Assert.Equal("A1", body.Elements<Table>().First().Descendants<TableCell>().Last().InnerText);
                 }
+            }
+        }
+
+        [Fact]
+        public void EvidenceImagesBookmarksAndNumberingGetTheirOwnIds()
+        {
+            var lines = Finding("10001", Severity.High, new List<string> { ExcelToWordTests.Image(), ExcelToWordTests.Image() });
+            lines.Evidence = "Output 10001" + Environment.NewLine + "Output 10001 again";
+            var noText = Finding("10002", Severity.Low, new List<string> { ExcelToWordTests.Image() });
+            noText.Evidence = "";
+            using (var ms = new MemoryStream())
+            using (var doc = WordprocessingDocument.Create(ms, WordprocessingDocumentType.Document))
+            {
+                doc.AddMainDocumentPart().Document = new Document(new Body());
+                var body = doc.MainDocumentPart.Document.Body;
+                foreach (var finding in new[] { lines, noText })
+                {
+                    body.Append(doc.GeneratenumberingList(finding, 3, 1));
+                    body.Append(doc.MainDocumentPart.Document.InsertTableVuln(finding));
+                }
+
+                var evidences = body.Elements<Table>().Select(t => t.Elements<TableRow>().Last()).ToList();
+                Assert.Equal(2, evidences[0].Descendants<Drawing>().Count());
+                Assert.Single(evidences[1].Descendants<Drawing>());
+                Assert.Equal(3, body.Descendants<DW.DocProperties>().Select(p => p.Id.Value).Distinct().Count());
+                Assert.Equal(2, body.Descendants<BookmarkStart>().Select(b => b.Id.Value).Distinct().Count());
+                var numbering = doc.MainDocumentPart.NumberingDefinitionsPart.Numbering;
+                Assert.Equal(new uint[] { 1, 2 }, numbering.Elements<AbstractNum>().Select(a => (uint)a.AbstractNumberId.Value));
             }
         }
     }

@@ -5,6 +5,7 @@ using DocumentFormat.OpenXml.Wordprocessing;
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using DocumentFormat.OpenXml;
 using A = DocumentFormat.OpenXml.Drawing;
 using DW = DocumentFormat.OpenXml.Drawing.Wordprocessing;
@@ -32,7 +33,11 @@ namespace NessusReport.wordReport.Helper
                 imagePart.FeedData(fileStream);
             }
 
-            return AddImage(document.GetIdOfPart(imagePart), imageFile);
+            // The drawing id must be unique in the document: it goes above every id already there
+            // and grows with each image part, also for drawings not yet added to it.
+            var drawing = AddImage(document.GetIdOfPart(imagePart), imageFile);
+            drawing.Inline.DocProperties.Id = document.Document.Descendants<DW.DocProperties>().Select(p => p.Id.Value).DefaultIfEmpty(0U).Max() + (uint)document.ImageParts.Count();
+            return drawing;
         }
 
         public static DocumentFormat.OpenXml.Wordprocessing.Drawing AddImage(string relationshipId, string fileName)

@@ -35,7 +35,7 @@ namespace NessusReport.wordReport.Helper
             // The ID value row is bookmarked, which is what the summary hyperlinks target.
             AddVulnRow(table, tr1, new string[] { "ID", "", ""}, Blue, White, true, true, 3);
             TableRow tr2 = new TableRow();
-            AddVulnRow(table, tr2, new string[] { vulns.Id, "", "" }, White, Black, false, true, 3, false, false, null, null, true);
+            AddVulnRow(table, tr2, new string[] { vulns.Id, "", "" }, White, Black, false, true, 3, false, false, null, doc, true);
            
             TableRow descriptionTitle = new TableRow();
             AddVulnRow(table, descriptionTitle, new string[] { "Descrizione", "", "" }, Blue, White, true, true, 3);
@@ -276,18 +276,17 @@ namespace NessusReport.wordReport.Helper
                     // to land on the detail table.
                     BookmarkStart bookmarkstart = new BookmarkStart()
                     {
-                        Name = inner[k].ToString(),
-                        Id = "1"
+                        Name = inner[k].ToString()
                     };
 
-                    BookmarkEnd bookmarkend = new BookmarkEnd()
-                    {
-                        Id = "1"
-                    };
+                    BookmarkEnd bookmarkend = new BookmarkEnd();
                     // The bookmark wraps the paragraph, so a link jumps to the ID line of the
-                    // detail table.
+                    // detail table. Its id is one more than the highest in doc, which holds the
+                    // tables inserted before this one.
                     if (isBookmarked)
                     {
+                        bookmarkstart.Id = (doc.Descendants<BookmarkStart>().Select(b => int.Parse(b.Id)).DefaultIfEmpty(0).Max() + 1).ToString();
+                        bookmarkend.Id = bookmarkstart.Id.Value;
                         tableCell[j].AppendChild(bookmarkstart);
                         tableCell[j].Append(new Paragraph(new Run(new OpenXmlElement[] {runProperties[j].CloneNode(true), new Text(inner[k].ToString()) })));
                         tableCell[j].AppendChild(bookmarkend);
@@ -305,23 +304,21 @@ namespace NessusReport.wordReport.Helper
                     {
                         tableCell[j].Append(new OpenXmlElement[] { new Paragraph(new Run(new OpenXmlElement[] { runProperties[j].CloneNode(true), new Text(inner[k].ToString()) })) });
                     }
+                }
 
-
-
-
-                    // doc must be non-null whenever imageList is given, because images are added
-                    // to its MainDocumentPart.
-                    if (imageList != null)
+                // doc must be non-null whenever imageList is given, because images are added
+                // to its MainDocumentPart. The images go once, after the text lines of the first
+                // cell, even when the text is empty.
+                if (imageList != null && j == 0)
+                {
+                    foreach (string img in imageList)
                     {
-                        foreach (string img in imageList)
-                        {
-                            var drawing = AddImageToBody.InsertImage(doc.MainDocumentPart, img);
-                            tableCell[j].AppendChild(new Paragraph(new Run(new OpenXmlElement[] {runProperties[j].CloneNode(true),  drawing })));
+                        var drawing = AddImageToBody.InsertImage(doc.MainDocumentPart, img);
+                        tableCell[j].AppendChild(new Paragraph(new Run(new OpenXmlElement[] {runProperties[j].CloneNode(true),  drawing })));
 
-                            // The source file is removed once it is embedded, so the image exists
-                            // only inside the document from here on.
-                            File.Delete(img);
-                        }
+                        // The source file is removed once it is embedded, so the image exists
+                        // only inside the document from here on.
+                        File.Delete(img);
                     }
                 }
 
