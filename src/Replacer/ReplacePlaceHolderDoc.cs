@@ -84,15 +84,17 @@ namespace NessusReport.Replacer
             {
 
 
-                foreach (var text2 in headerPart.RootElement.Descendants<Text>())
+                // The texts are listed first, because a match empties their paragraph.
+                foreach (var text2 in headerPart.RootElement.Descendants<Text>().ToList())
                 {
 
                     
                     
                     
                     // Parent.Parent of a Text is the element holding its run, usually the
-                    // paragraph. That element is emptied and rebuilt, centered, with a single run.
-                    if (text2.Parent.Parent.InnerText.Contains("ReportName"))
+                    // paragraph. That element is emptied and rebuilt, centered, with a single run;
+                    // the other texts it held are then detached and skipped.
+                    if (text2.Parent.Parent?.InnerText.Contains("ReportName") == true)
                     {
 
                         ParagraphProperties paragraphProperties3 = new ParagraphProperties();
@@ -176,11 +178,11 @@ namespace NessusReport.Replacer
                             // "A1_Scan".
                             if (RptName.StartsWith("RP"))
                             {
-                                text.Text = Regex.Replace("report.name", "report.name", RptName, RegexOptions.IgnoreCase);
+                                text.Text = Regex.Replace(text.Text, "reportname", RptName, RegexOptions.IgnoreCase);
                             }
                             else
                             {
-                                text.Text = Regex.Replace("report.name", "report.name", ActivityCode+"_"+RptName, RegexOptions.IgnoreCase);
+                                text.Text = Regex.Replace(text.Text, "reportname", ActivityCode+"_"+RptName, RegexOptions.IgnoreCase);
                             }
                             
 

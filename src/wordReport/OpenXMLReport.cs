@@ -129,10 +129,11 @@ namespace NessusReport.wordReport
                             }
                         }
 
-                        // Port-scan tables go in only when Nmap is selected and the paragraph
-                        // holds "{nmap}"; the placeholder text run is emptied first.
+                        // Port-scan tables go in only when Nmap is selected and this text holds
+                        // "{nmap}", or the paragraph is the placeholder split across runs; the
+                        // placeholder text is emptied first, so the table goes in once.
                         if (IsNMapselected) // nessus non selezionare
-                            if (paragraph.InnerText.ToLower().Contains("{nmap}"))
+                            if (itemText.Text.ToLower().Contains("{nmap}") || paragraph.InnerText.ToLower().Equals("{nmap}"))
                             {
                                 maxTableElement = nmapScan.Count();
                                 itemText.Text = "";
@@ -210,7 +211,7 @@ namespace NessusReport.wordReport
 
                                 tableElementCount = tableElementCount + 1;
                                 Thread.Sleep(50);
-                                paragraph.InnerText.Replace("}", "");
+                                foreach (var text in paragraph.Descendants<Text>()) text.Text = text.Text.Replace("}", "");
                             }
                         }
 
