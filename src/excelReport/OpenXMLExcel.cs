@@ -198,7 +198,8 @@ namespace NessusReport.excelReport
                             // the external inventory sheet, returning column C. It only resolves
                             // when the spreadsheet program can open that workbook; otherwise the
                             // cell shows an error.
-                            string SccmFormula = "=VLOOKUP(F"+ index + "," + fileSccm + "!B:C,2,FALSE)";
+                            // The file format stores formulas without the leading "=".
+                            string SccmFormula = "VLOOKUP(F"+ index + "," + fileSccm + "!B:C,2,FALSE)";
                             SCCMformula.CellFormula = new CellFormula(SccmFormula);
 
                             //Create CityCountry
