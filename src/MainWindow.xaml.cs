@@ -144,7 +144,6 @@ namespace NessusReport
         /// <param name="e"></param>
         private void OpenNessus_Click(object sender, RoutedEventArgs e)
         {
-            // This dialog is not disposed, unlike the other file dialogs in this class.
             System.Windows.Forms.OpenFileDialog op = new System.Windows.Forms.OpenFileDialog();
             op.Title = "Browse Nessus Files";
             op.Filter = "Nessus files (*.nessus)|*.nessus|All files (*.*)|*.*";
@@ -155,6 +154,7 @@ namespace NessusReport
             {
                 lblFileNessus.Content = op.FileName;
             }
+            op.Dispose();
         }
 
         /// <summary>
@@ -231,6 +231,9 @@ namespace NessusReport
             {
                 Whichreport = (string)ChkXLSOnly.Tag;
             }
+            // Both options are read again for every run.
+            WebInfoCheck = true;
+            InternalScan = false;
             if ((bool)InetCheck.IsChecked)
             {
                 WebInfoCheck = false;
@@ -583,7 +586,7 @@ namespace NessusReport
             alert.Message2 = e.UserState.ToString();
             alert.ProgressValue = e.ProgressPercentage;
             // The last UserState reported becomes DocPath. The completion handler judges success
-            // by whether that file exists, not by e.Result.
+            // by whether that file exists and e.Result is no exception.
             DocPath = e.UserState.ToString();
         }
         private void Worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
@@ -592,9 +595,9 @@ namespace NessusReport
             Logger.Log(LogPath, e.Result.ToString());
             // newPath is computed here and not used further in this handler.
             string newPath = Utils.AddQuotesIfRequired(DocPath);
-            // Success means the last reported path exists on disk. A run that threw before
-            // reporting any progress falls into the failure branch.
-            if (File.Exists(DocPath))
+            // Success means the run ended without an exception and the last reported path exists
+            // on disk, so a path left by an earlier run or by the workbook step counts for nothing.
+            if (!(e.Result is Exception) && File.Exists(DocPath))
             {
                 txtStatBar.Text = (string)FindResource("StatBarFinish");
                 MessageBoxResult messageBox = MessageBox.Show((string)FindResource("ProcessComplete"), (string)FindResource("ProcessCompleteTitle"), MessageBoxButton.OK);
@@ -659,6 +662,15 @@ namespace NessusReport
                 // file. NessusPath and IsNmapSelected passed below keep whatever values the last
                 // Nessus run left.
                 List<VulnerabilityList> VDic = VulnerabilityList.BuildVulnerabilityListFromExcel(table, reportName, sender);
+                // A .tmpl template is decrypted next to itself as in Worker_DoWork.
+                isCryptedTemplate = false;
+                if (Path.GetExtension(TemplatePath).Equals(".tmpl"))
+                {
+                    isCryptedTemplate = true;
+                    string decryptedPath = Path.GetDirectoryName(TemplatePath)+"\\"+Path.GetFileNameWithoutExtension(TemplatePath)+".docx";
+                    Encrypter.Decrypt(TemplatePath, decryptedPath);
+                    TemplatePath = decryptedPath;
+                }
                 ICollection<VulnerabilityList> vuln = VDic;
                 // An empty port map is passed, so the Word document gets no Nmap data in this
                 // flow.
@@ -696,10 +708,14 @@ namespace NessusReport
             Logger.Log(LogPath, e.Result.ToString());
             string newPath = Utils.AddQuotesIfRequired(DocPath);
 
-            if (File.Exists(DocPath))
+            if (!(e.Result is Exception) && File.Exists(DocPath))
             {
                 txtStatBar.Text = (string)FindResource("StatBarFinish");
                 MessageBoxResult messageBox = MessageBox.Show((string)FindResource("ProcessComplete"), (string)FindResource("ProcessCompleteTitle"), MessageBoxButton.OK);
+                if (isCryptedTemplate)
+                {
+                    File.Delete(TemplatePath);
+                }
                 ReportTxtBox.Text = e.Result.ToString();
             }
             else
@@ -715,12 +731,18 @@ namespace NessusReport
 
         private void WorkerNmap_DoWork(object sender, DoWorkEventArgs e)
         {
-            // The dictionary created here is replaced by the parser's result on the next line.
-            Dictionary<string, List<VulnNmap>> NmapPorts = new Dictionary<string, List<VulnNmap>>();
-            // Unlike the other workers, this one has no try/catch.
-            NmapPorts = NmapXMLParse.ParseNmap(NmapSource);
-            NmapCreator.NmapCreator.CreateNmapDoc(NmapPorts, sender, SavePath);
-            e.Result = (string)FindResource("ProcessComplete");
+            try
+            {
+                // The dictionary created here is replaced by the parser's result on the next line.
+                Dictionary<string, List<VulnNmap>> NmapPorts = new Dictionary<string, List<VulnNmap>>();
+                NmapPorts = NmapXMLParse.ParseNmap(NmapSource);
+                NmapCreator.NmapCreator.CreateNmapDoc(NmapPorts, sender, SavePath);
+                e.Result = (string)FindResource("ProcessComplete");
+            }
+            catch (Exception ioE)
+            {
+                e.Result = ioE;
+            }
         }
         private void WorkerNmap_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
@@ -737,7 +759,7 @@ namespace NessusReport
             Logger.Log(LogPath, e.Result.ToString());
             string newPath = Utils.AddQuotesIfRequired(DocPath);
 
-            if (File.Exists(DocPath))
+            if (!(e.Result is Exception) && File.Exists(DocPath))
             {
                 txtStatBar.Text = (string)FindResource("StatBarFinish");
                 MessageBoxResult messageBox = MessageBox.Show((string)FindResource("ProcessComplete"), (string)FindResource("ProcessCompleteTitle"), MessageBoxButton.OK);
@@ -787,7 +809,7 @@ namespace NessusReport
                 SavePath = dialog.SelectedPath;
                 TxtSetSave.Text = dialog.SelectedPath;
             }
-
+            dialog.Dispose();
         }
 
         private void BtnSetCachePath_Click(object sender, RoutedEventArgs e)
@@ -1001,7 +1023,10 @@ namespace NessusReport
                     try
                     {
                         // Handlers are attached just before UpdateAsync, so completion and
-                        // progress reach this window. Repeated attempts add the handlers again.
+                        // progress reach this window. They are detached first, so repeated
+                        // attempts attach them once.
+                        ad.UpdateCompleted -= ad_UpdateCompleted;
+                        ad.UpdateProgressChanged -= Ad_UpdateProgressChanged;
                         ad.UpdateCompleted += new System.ComponentModel.AsyncCompletedEventHandler(ad_UpdateCompleted);
                         ad.UpdateProgressChanged += new DeploymentProgressChangedEventHandler(Ad_UpdateProgressChanged);
                         ad.UpdateAsync();
@@ -1019,6 +1044,8 @@ namespace NessusReport
                         System.Windows.Forms.MessageBoxIcon.Asterisk);
                 try
                 {
+                    ad.UpdateCompleted -= ad_UpdateCompleted;
+                    ad.UpdateProgressChanged -= Ad_UpdateProgressChanged;
                     ad.UpdateCompleted += new System.ComponentModel.AsyncCompletedEventHandler(ad_UpdateCompleted);
                     ad.UpdateProgressChanged += new DeploymentProgressChangedEventHandler(Ad_UpdateProgressChanged);
                     ad.UpdateAsync();
@@ -1045,7 +1072,12 @@ namespace NessusReport
         private void ad_UpdateCompleted(object sender, AsyncCompletedEventArgs e)
         {
             // After a successful update the app restarts into the new version and shuts the
-            // current instance down.
+            // current instance down; a failed or cancelled one is reported and nothing restarts.
+            if (e.Cancelled || e.Error != null)
+            {
+                System.Windows.MessageBox.Show((string)FindResource("UpgFailed") + e.Error);
+                return;
+            }
             System.Windows.MessageBox.Show((string)FindResource("UpgOk"));
             System.Windows.Forms.Application.Restart();
             System.Windows.Application.Current.Shutdown();

@@ -1,6 +1,6 @@
 // Encrypted .tmpl templates hide the program's own resources, and this build holds no decoder for
-// them: Decrypt refuses every .tmpl template, and the Nessus tab's worker reports that as a
-// failure. A .docx template is to be chosen instead.
+// them: Decrypt refuses every .tmpl template, and the Nessus and Excel to Word workers report that
+// as a failure. A .docx template is to be chosen instead.
 using System;
 
 namespace NessusReport.Utility
