@@ -126,8 +126,8 @@ class Handler(socketserver.StreamRequestHandler):
         text = render(host, target)
         status = "200 OK" if text is not None else "404 Not Found"
         data = (text if text is not None else page("<p>Not found</p>")).encode("utf-8")
-        sock.sendall(("HTTP/1.1 %s\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: %d\r\n"
-                      "Connection: close\r\n\r\n" % (status, len(data))).encode("latin-1") + data)
+        sock.sendall(("HTTP/1.1 %s\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: %d\r\n\r\n"
+                      % (status, len(data))).encode("latin-1") + data)
 
     def handle(self):
         request = self.read_request(self.rfile)
@@ -138,13 +138,17 @@ class Handler(socketserver.StreamRequestHandler):
             host = target.rsplit(":", 1)[0]
             self.request.sendall(b"HTTP/1.1 200 Connection established\r\n\r\n")
             tls = context_for(host).wrap_socket(self.request, server_side=True)
-            inner = self.read_request(tls.makefile("rb"))
-            if len(inner) >= 2:
+            stream = tls.makefile("rb")
+            # The client may send further requests through the same tunnel, until it closes it.
+            inner = self.read_request(stream)
+            while len(inner) >= 2:
                 self.respond(tls, host, inner[1])
+                inner = self.read_request(stream)
             tls.close()
         else:
-            parts = urlsplit(target)
-            self.respond(self.request, parts.hostname, target)
+            while len(request) >= 2:
+                self.respond(self.request, urlsplit(request[1]).hostname, request[1])
+                request = self.read_request(self.rfile)
 
 
 class Server(socketserver.ThreadingMixIn, socketserver.TCPServer):
