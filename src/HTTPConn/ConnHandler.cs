@@ -10,17 +10,16 @@ namespace NessusReport.HTTPConn
     {
         private static string LogPath;
         /// <summary>
-        /// Loads the page at URL, going through the system proxy with the current user's default
+        /// Loads the page at url, going through the system proxy with the current user's default
         /// credentials when one applies.
         /// </summary>
-        public static HtmlDocument CreateConnection(string URL)
+        public static HtmlDocument CreateConnection(string url)
         {
             // Read on every call, so a changed LogsPath setting is picked up without a restart.
             LogPath = Properties.Settings.Default["LogsPath"].ToString();
 
-            var url = URL;
             var hw = new HtmlWeb();
-            HtmlDocument doc = new HtmlDocument();
+            HtmlDocument doc;
             IWebProxy defaultProxy = WebRequest.GetSystemWebProxy();
             // Throws UriFormatException for a relative or empty URL, including an empty security
             // tracker link passed in from NistParser.
@@ -30,10 +29,8 @@ namespace NessusReport.HTTPConn
             // is set, so equality means a direct load.
             if (proxyUri != uri)
             {
-                string proxyURI = proxyUri.AbsoluteUri;
-                WebProxy proxy = new WebProxy(proxyURI);
-                NetworkCredential nc = System.Net.CredentialCache.DefaultNetworkCredentials;
-                doc = hw.Load(url, "GET", proxy, nc);
+                WebProxy proxy = new WebProxy(proxyUri.AbsoluteUri);
+                doc = hw.Load(url, "GET", proxy, CredentialCache.DefaultNetworkCredentials);
             }
             else
             {

@@ -34,7 +34,6 @@ namespace NessusReport.HTTPConn
         /// same instance and it holds at most one plugin.
         /// </summary>
         private static Dictionary<int, WebParser> TenableParser = new Dictionary<int, WebParser>();
-        private static WebParser tenable = new WebParser();
 
         /// <summary>
         /// Returns a one-entry dictionary keyed by PluginID. When the ID page has no content block
@@ -47,41 +46,38 @@ namespace NessusReport.HTTPConn
             string url = "https://www.tenable.com/plugins/nessus/"+ PluginID;
             var doc = ConnHandler.CreateConnection(url);
             string description = "", solution = "", base_Score = "", vector_score = "",synopsis ="";
-            HtmlNodeCollection t = null;
-            t = doc.DocumentNode.SelectNodes("//div[@class='col-md-8']");
-            if (t == null)
+            HtmlNodeCollection blocks = doc.DocumentNode.SelectNodes("//div[@class='col-md-8']");
+            if (blocks == null)
             {
                 url = "https://www.tenable.com"+link;
                 doc = ConnHandler.CreateConnection(url);
-                t = doc.DocumentNode.SelectNodes("//div[@class='col-md-8']");
+                blocks = doc.DocumentNode.SelectNodes("//div[@class='col-md-8']");
             }
             // If the fallback page also lacks the block, the dictionary is returned empty.
-            if (t == null) return TenableParser;
-            foreach (var plugInfo in t)
+            if (blocks == null) return TenableParser;
+            foreach (var plugInfo in blocks)
             {
-                HtmlNodeCollection node0 = plugInfo.ChildNodes;
-                foreach (var child in node0)
+                foreach (var child in plugInfo.ChildNodes)
                 {
-                    HtmlNodeCollection childnode0 = child.ChildNodes;
-                    foreach (var child1 in childnode0)
+                    foreach (var heading in child.ChildNodes)
                     {
                         // Everything after the heading among the same siblings is appended, one
                         // line per node, with entities decoded.
-                        if (child1.InnerText.Equals("Synopsis")){
-                            for (var nextNode = child1.NextSibling;nextNode != null;nextNode = nextNode.NextSibling){
+                        if (heading.InnerText.Equals("Synopsis")){
+                            for (var nextNode = heading.NextSibling;nextNode != null;nextNode = nextNode.NextSibling){
                                 synopsis += HtmlEntity.DeEntitize(nextNode.InnerText + Environment.NewLine);
                             }
                         }
-                        if (child1.InnerText.Equals("Description"))
+                        if (heading.InnerText.Equals("Description"))
                         {
-                            for (var nextNode = child1.NextSibling; nextNode != null; nextNode = nextNode.NextSibling)
+                            for (var nextNode = heading.NextSibling; nextNode != null; nextNode = nextNode.NextSibling)
                             {
                                 description += HtmlEntity.DeEntitize(nextNode.InnerText + Environment.NewLine);
                             }
                         }
-                        if (child1.InnerText.Equals("Solution"))
+                        if (heading.InnerText.Equals("Solution"))
                         {
-                            for (var nextNode = child1.NextSibling; nextNode != null; nextNode = nextNode.NextSibling)
+                            for (var nextNode = heading.NextSibling; nextNode != null; nextNode = nextNode.NextSibling)
                             {
                                 solution += HtmlEntity.DeEntitize(nextNode.InnerText + Environment.NewLine);
                             }
@@ -91,58 +87,56 @@ namespace NessusReport.HTTPConn
                 }
                 // This searches the whole document rather than plugInfo, so each matching content
                 // block re-reads the same scores.
-                HtmlNodeCollection t0 = doc.DocumentNode.SelectNodes("//h5[@class='u-m-t-1']");
-                if(t0 != null)
+                HtmlNodeCollection scoreHeadings = doc.DocumentNode.SelectNodes("//h5[@class='u-m-t-1']");
+                if(scoreHeadings != null)
                 {
-                    foreach (var v0 in t0)
+                    foreach (var scoreHeading in scoreHeadings)
                     {
                         // Both versions write to the same fields, and the later heading in
                         // document order wins, so with both present the v2.0 values usually
                         // replace the v3.0 ones.
-                        if (v0.InnerText.Equals("CVSS v3.0"))
+                        if (scoreHeading.InnerText.Equals("CVSS v3.0"))
                         {
-                             for (var nextNode = v0.NextSibling; nextNode != null; nextNode = nextNode.NextSibling)
+                             for (var nextNode = scoreHeading.NextSibling; nextNode != null; nextNode = nextNode.NextSibling)
                              {
-                                 HtmlNodeCollection node00 = nextNode.ChildNodes;
-                                 foreach (var child0 in node00)
+                                 foreach (var scoreRow in nextNode.ChildNodes)
                                  {
-                                     if (child0.HasChildNodes)
+                                     if (scoreRow.HasChildNodes)
                                      {
-                                         if (child0.ChildNodes[0].InnerText.Contains("Base Score"))
+                                         if (scoreRow.ChildNodes[0].InnerText.Contains("Base Score"))
                                          {
-                                             string b = child0.ChildNodes[1].InnerText;
+                                             string score = scoreRow.ChildNodes[1].InnerText;
                                              // Normalises to one decimal with invariant culture.
                                              // For example "7" becomes "7.0" and "9.80" becomes
                                              // "9.8"; text that is not a number throws
                                              // FormatException.
-                                             base_Score = string.Format(CultureInfo.InvariantCulture.NumberFormat, "{0:0.0}", double.Parse(b, CultureInfo.InvariantCulture));
+                                             base_Score = string.Format(CultureInfo.InvariantCulture.NumberFormat, "{0:0.0}", double.Parse(score, CultureInfo.InvariantCulture));
                                          }
-                                         if (child0.ChildNodes[0].InnerText.Contains("Vector"))
+                                         if (scoreRow.ChildNodes[0].InnerText.Contains("Vector"))
                                          {
-                                             vector_score = child0.ChildNodes[1].InnerText;
+                                             vector_score = scoreRow.ChildNodes[1].InnerText;
                                          }
                                      }
 
                                  }
                              }
                         }
-                        else if(v0.InnerText.Equals("CVSS v2.0"))
+                        else if(scoreHeading.InnerText.Equals("CVSS v2.0"))
                         {
-                            for (var nextNode = v0.NextSibling; nextNode != null; nextNode = nextNode.NextSibling)
+                            for (var nextNode = scoreHeading.NextSibling; nextNode != null; nextNode = nextNode.NextSibling)
                             {
-                                HtmlNodeCollection node00 = nextNode.ChildNodes;
-                                foreach (var child0 in node00)
+                                foreach (var scoreRow in nextNode.ChildNodes)
                                 {
-                                    if (child0.HasChildNodes)
+                                    if (scoreRow.HasChildNodes)
                                     {
-                                        if (child0.ChildNodes[0].InnerText.Contains("Base Score"))
+                                        if (scoreRow.ChildNodes[0].InnerText.Contains("Base Score"))
                                         {
-                                            string b = child0.ChildNodes[1].InnerText;
-                                            base_Score = string.Format(CultureInfo.InvariantCulture.NumberFormat, "{0:0.0}", double.Parse(b, CultureInfo.InvariantCulture));
+                                            string score = scoreRow.ChildNodes[1].InnerText;
+                                            base_Score = string.Format(CultureInfo.InvariantCulture.NumberFormat, "{0:0.0}", double.Parse(score, CultureInfo.InvariantCulture));
                                         }
-                                        if (child0.ChildNodes[0].InnerText.Contains("Vector"))
+                                        if (scoreRow.ChildNodes[0].InnerText.Contains("Vector"))
                                         {
-                                            vector_score = child0.ChildNodes[1].InnerText;
+                                            vector_score = scoreRow.ChildNodes[1].InnerText;
                                         }
                                     }
 
@@ -157,9 +151,8 @@ namespace NessusReport.HTTPConn
                     base_Score = "0.0";
                     vector_score = "N/A";
                 }
-                tenable = new WebParser(synopsis,description, solution, base_Score, vector_score);
                 // Set rather than added, as a page can hold more than one col-md-8 block.
-                TenableParser[PluginID] = tenable;
+                TenableParser[PluginID] = new WebParser(synopsis,description, solution, base_Score, vector_score);
             }
             return TenableParser;
         }
@@ -168,64 +161,57 @@ namespace NessusReport.HTTPConn
         /// Looks up a plugin by its exact title and returns its CVSS vector, or "" when no row
         /// matches.
         /// </summary>
-        public static string GetTenableId(string description)
+        public static string GetTenableVector(string description)
         {
-            string Output = "", result = "";
+            string pluginId = "", result = "";
             // The title is URL-encoded into the query, so &, #, + and quotes reach the search as
             // they are.
-            string decode = description;
-            string url = "https://www.tenable.com/plugins/search?q="+HttpUtility.UrlEncode(decode);
+            string query = description;
+            string url = "https://www.tenable.com/plugins/search?q="+HttpUtility.UrlEncode(query);
             var doc = ConnHandler.CreateConnection(url);
-            HtmlNodeCollection t = doc.DocumentNode.SelectNodes("//table[@class='table']");
-            if (t == null)
+            HtmlNodeCollection tables = doc.DocumentNode.SelectNodes("//table[@class='table']");
+            if (tables == null)
             {
                 // Retry with a shorter query: first drop everything from "()" on, then keep only
                 // the part after the first "/".
-                if (decode.Contains("()"))
+                if (query.Contains("()"))
                 {
-                    string[] sc = decode.Split(new string[] { "()" }, 2, StringSplitOptions.RemoveEmptyEntries);
-                    decode = sc[0].ToString();
+                    string[] parts = query.Split(new string[] { "()" }, 2, StringSplitOptions.RemoveEmptyEntries);
+                    query = parts[0];
                 }
-                if (decode.Contains("/"))
+                if (query.Contains("/"))
                 {
-                    string[] sc = decode.Split(new string[] { "/" }, 2, StringSplitOptions.RemoveEmptyEntries);
+                    string[] parts = query.Split(new string[] { "/" }, 2, StringSplitOptions.RemoveEmptyEntries);
                     // With RemoveEmptyEntries a leading or trailing "/" leaves a single entry, which
                     // is then the one kept.
-                    decode = sc.Last().ToString();
+                    query = parts.Last();
                 }
-                url = "https://www.tenable.com/plugins/search?q=" + HttpUtility.UrlEncode(decode);
+                url = "https://www.tenable.com/plugins/search?q=" + HttpUtility.UrlEncode(query);
                 doc = ConnHandler.CreateConnection(url);
-                t = doc.DocumentNode.SelectNodes("//table[@class='table']");
+                tables = doc.DocumentNode.SelectNodes("//table[@class='table']");
             }
-            if (t == null) return result;
-            foreach (var child in t)
+            if (tables == null) return result;
+            foreach (var table in tables)
             {
-                HtmlNodeCollection node0 = child.ChildNodes;
-                foreach (var child0 in node0)
+                foreach (var section in table.ChildNodes)
                 {
-                    if (child0.Name.Equals("tbody"))
+                    if (section.Name.Equals("tbody"))
                     {
-                        HtmlNodeCollection node00 = child0.ChildNodes;
-                        foreach (var child00 in node00)
+                        foreach (var row in section.ChildNodes)
                         {
-                            HtmlNodeCollection node000 = child00.ChildNodes;
-                            foreach (var child000 in node000)
+                            foreach (var cell in row.ChildNodes)
                             {
-                                HtmlNodeCollection node0000 = child000.ChildNodes;
-                                
                                 // Matches any cell of a result row against the original
                                 // description; the first cell is taken as the plugin ID and holds
                                 // its link.
-                                if (HttpUtility.HtmlDecode(child000.InnerText).Equals(description))
+                                if (HttpUtility.HtmlDecode(cell.InnerText).Equals(description))
                                 {
-                                    Output = node000.ElementAt(0).InnerText;
-                                    string link = node000.ElementAt(0).ChildNodes.ElementAt(0).Attributes["href"].Value;
-                                    IDictionary<int, WebParser> dict1 = new Dictionary<int, WebParser>();
+                                    pluginId = row.ChildNodes.ElementAt(0).InnerText;
+                                    string link = row.ChildNodes.ElementAt(0).ChildNodes.ElementAt(0).Attributes["href"].Value;
                                     // int.Parse throws if the first cell's text is not a plain
                                     // integer.
-                                    dict1 = TenableWebInfo(int.Parse(Output), link);
                                     WebParser web;
-                                    if (dict1.TryGetValue(int.Parse(Output), out web)) result = web.Vector_score;
+                                    if (TenableWebInfo(int.Parse(pluginId), link).TryGetValue(int.Parse(pluginId), out web)) result = web.Vector_score;
                                 }
                             }
                         }
@@ -244,29 +230,28 @@ namespace NessusReport.HTTPConn
         {
             string url = "https://nvd.nist.gov/vuln/detail/" + CVE;
             var doc = ConnHandler.CreateConnection(url);
-            string SecTechUrl ="";
+            string trackerUrl ="";
             string result = "";
             try
             {
-                HtmlNodeCollection t = doc.DocumentNode.SelectNodes("//td[@data-testid]");
+                HtmlNodeCollection cells = doc.DocumentNode.SelectNodes("//td[@data-testid]");
                 
-                foreach (var v in t)
+                foreach (var cell in cells)
                 {
-                    var att = v.Attributes["data-testid"];
+                    var att = cell.Attributes["data-testid"];
                     
                   if (att.Value.Contains("vuln-hyperlinks-link"))
                   {
-                      if (v.InnerText.Contains("securitytracker.com"))
+                      if (cell.InnerText.Contains("securitytracker.com"))
                       {
                           // When several links match, the last one listed wins.
-                          SecTechUrl = v.InnerText;
+                          trackerUrl = cell.InnerText;
                       }
                   }
                 }
-                string sec = SecTechUrl;
-                var docTract = ConnHandler.CreateConnection(sec);
-                var tractVect = docTract.DocumentNode.SelectNodes("//b");
-                foreach(var b in tractVect)
+                var trackerDoc = ConnHandler.CreateConnection(trackerUrl);
+                var boldNodes = trackerDoc.DocumentNode.SelectNodes("//b");
+                foreach(var b in boldNodes)
                 {
                     if(b.InnerText.Contains("Impact"))
                     {

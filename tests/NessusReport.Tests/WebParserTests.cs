@@ -34,12 +34,12 @@ namespace NessusReport.Tests
         }
 
         [Fact]
-        public void GetTenableIdFindsAnExactTitleAndRetriesWithoutParentheses()
+        public void GetTenableVectorFindsAnExactTitleAndRetriesWithoutParentheses()
         {
-            Assert.Equal("CVSS:3.0/AV:N/AC:L/PR:N/UI:N/S:U/C:L/I:N/A:N", WebParser.GetTenableId("Web Server Banner"));
-            Assert.Equal("", WebParser.GetTenableId("Web Server () Banner"));
-            Assert.Equal("", WebParser.GetTenableId("No Such Plugin"));
-            Assert.Equal("CVSS2#AV:L/AC:L/Au:N/C:P/I:P/A:P", WebParser.GetTenableId("Visual C++ Runtime & Libraries Detection"));
+            Assert.Equal("CVSS:3.0/AV:N/AC:L/PR:N/UI:N/S:U/C:L/I:N/A:N", WebParser.GetTenableVector("Web Server Banner"));
+            Assert.Equal("", WebParser.GetTenableVector("Web Server () Banner"));
+            Assert.Equal("", WebParser.GetTenableVector("No Such Plugin"));
+            Assert.Equal("CVSS2#AV:L/AC:L/Au:N/C:P/I:P/A:P", WebParser.GetTenableVector("Visual C++ Runtime & Libraries Detection"));
         }
 
         [Fact]
