@@ -74,8 +74,7 @@ namespace NessusReport.excelReport
                     "Hostname Managed by SCCM", "SITE", "City", "Type", "RISK", "Vulnerability", "Synopsis", "Descritpion", "Solution", "Port\\Protocol", "Status" };
 
                 //Generate Header
-                char[] alphabetLetters = Enumerable.Range(65, 17).Select(i => (char)i).ToArray();
-                string[] alphabetLettersHeader = new string[alphabetLetters.Length];
+                char[] alphabetLetters = Enumerable.Range(65, TechReportHeader.Length).Select(i => (char)i).ToArray();
                 // Row 1 holds the header. index is incremented before each data row, so data
                 // starts on row 2 and each host gets its own row.
                 uint index = 1;
@@ -138,11 +137,11 @@ namespace NessusReport.excelReport
                             techReportinfo.CellValue = new CellValue(vul.PluginID.ToString());
 
                             //Create Region
-                            Cell CountryRegion = new Cell();
-                            CountryRegion = OpenXMLExcel.InsertCellInWorksheet("B", index, worksheetPart);
-                            CountryRegion.CellValue = new CellValue(AdvParameters[0]);
-                            CountryRegion.DataType = new EnumValue<CellValues>(CellValues.String);
-                            CountryRegion.StyleIndex = 3;
+                            Cell Region = new Cell();
+                            Region = OpenXMLExcel.InsertCellInWorksheet("B", index, worksheetPart);
+                            Region.CellValue = new CellValue(AdvParameters[0]);
+                            Region.DataType = new EnumValue<CellValues>(CellValues.String);
+                            Region.StyleIndex = 3;
 
                             //Create Country e set default value
                             Cell Country = new Cell();
@@ -185,7 +184,6 @@ namespace NessusReport.excelReport
                             // kept as it is; any other host gets the domain suffix. For example,
                             // E5 = "srv01" gives "srv01" plus the suffix.
                             string formula = "IF(ISNUMBER(SEARCH(\"group\",E" + index + ")),E" + index + ",CONCATENATE(E" + index + ",\".group.jaltevia.example\"))";
-                            formula += "";
                             GroupHost.CellFormula = new CellFormula(formula);
 
                             //Create SCCM Formula
@@ -202,19 +200,19 @@ namespace NessusReport.excelReport
                             string SccmFormula = "VLOOKUP(F"+ index + "," + fileSccm + "!B:C,2,FALSE)";
                             SCCMformula.CellFormula = new CellFormula(SccmFormula);
 
-                            //Create CityCountry
-                            Cell CityCountry = new Cell();
-                            CityCountry = OpenXMLExcel.InsertCellInWorksheet("H", index, worksheetPart);
-                            CityCountry.CellValue = new CellValue(AdvParameters[2]);
-                            CityCountry.DataType = new EnumValue<CellValues>(CellValues.String);
-                            CityCountry.StyleIndex = 1;
+                            //Create Site
+                            Cell Site = new Cell();
+                            Site = OpenXMLExcel.InsertCellInWorksheet("H", index, worksheetPart);
+                            Site.CellValue = new CellValue(AdvParameters[2]);
+                            Site.DataType = new EnumValue<CellValues>(CellValues.String);
+                            Site.StyleIndex = 1;
 
                             //Create City
-                            Cell CityFullCountry = new Cell();
-                            CityFullCountry = OpenXMLExcel.InsertCellInWorksheet("I", index, worksheetPart);
-                            CityFullCountry.CellValue = new CellValue(AdvParameters[3]);
-                            CityFullCountry.DataType = new EnumValue<CellValues>(CellValues.String);
-                            CityFullCountry.StyleIndex = 1;
+                            Cell City = new Cell();
+                            City = OpenXMLExcel.InsertCellInWorksheet("I", index, worksheetPart);
+                            City.CellValue = new CellValue(AdvParameters[3]);
+                            City.DataType = new EnumValue<CellValues>(CellValues.String);
+                            City.StyleIndex = 1;
 
                             //Create Type
                             Cell Type = new Cell();
@@ -280,7 +278,7 @@ namespace NessusReport.excelReport
                 // Disposing the document flushes all parts to the file, even when building the
                 // sheet throws partway through.
                 if (spreadsheetDocument != null)
-                    ((IDisposable)spreadsheetDocument).Dispose();
+                    spreadsheetDocument.Dispose();
             }
         }
 
@@ -311,10 +309,6 @@ namespace NessusReport.excelReport
             {
                 sheets = workbookPart.Workbook.AppendChild(new DocumentFormat.OpenXml.Spreadsheet.Sheets());
             }
-            else
-            {
-                sheets = workbookPart.Workbook.GetFirstChild<DocumentFormat.OpenXml.Spreadsheet.Sheets>();
-            }
 
             // The relationship ID links the Sheet entry to the worksheet part and must be taken
             // from this workbook part.
@@ -329,15 +323,12 @@ namespace NessusReport.excelReport
                 sheetId = sheets.Elements<DocumentFormat.OpenXml.Spreadsheet.Sheet>().Max(s => s.SheetId.Value) + 1;
             }
 
-            // Give the new worksheet a name.
-            string sheetName = Sheetname;
-
             // Append the new worksheet and associate it with the workbook.
             DocumentFormat.OpenXml.Spreadsheet.Sheet sheet = new DocumentFormat.OpenXml.Spreadsheet.Sheet()
             {
                 Id = relationshipId,
                 SheetId = sheetId,
-                Name = sheetName
+                Name = Sheetname
             };
             sheets.Append(sheet);
 
