@@ -44,11 +44,7 @@ namespace NessusReport.NmapCreator
                 totalSteps = nmapScan.Count();
 
                 #region NmapTable
-               var ScanTable = new Table();
-                TableStyler.tabPror(ScanTable);
-                // This replaces the table styled just above, so the tabPror styling applies only
-                // if InsertTableNmap sets it itself.
-                ScanTable = AddTableNmap.InsertTableNmap(nmapScan, totalSteps, sender, true);
+               var ScanTable = AddTableNmap.InsertTableNmap(nmapScan, totalSteps, sender, true);
                 bw.ReportProgress(50,  (string) App.Current.FindResource("BuildWord"));
                 #endregion NmapTable
 

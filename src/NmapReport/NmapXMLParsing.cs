@@ -171,7 +171,7 @@ namespace NessusReport.NmapReport
 
                 Table table = new Table();
 
-                TableStyler.tabPror(table);
+                TableStyler.AddTableProperties(table);
 
 
                 doc.Body.Append(table);

@@ -7,13 +7,13 @@ namespace NessusReport.Styler
 {
     static class TableStyler
     {
-        #region tabPror
+        #region AddTableProperties
 
         /// <summary>
         /// Each call creates and adds a new properties element, so it should be called once per
         /// table.
         /// </summary>
-        public static TableProperties tabPror(this Table table)
+        public static TableProperties AddTableProperties(this Table table)
         {
             // Pct widths are in fiftieths of a percent, so 5000 means 100% and the table spans the
             // full text width between margins. Border Size is in eighths of a point, so 1 is 1/8

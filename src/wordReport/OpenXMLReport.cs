@@ -37,9 +37,6 @@ namespace NessusReport.wordReport
         {
             Utils.SetLanguageDictionary();
 
-            var templateFolderName =
-                Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location); // Posizione di default dei template
-
             // The report name comes from the first vulnerability; an empty collection leaves it
             // null and the Contains calls below throw.
             var reportNameBase = vulnerabilities.OfType<VulnerabilityList>().Select(x => x.ReportName)
@@ -96,10 +93,6 @@ namespace NessusReport.wordReport
                     //Apro il documento word caricato come stream
                     var body = wordDoc.MainDocumentPart.Document.Body;
 
-                    var documentParagraph = body.Elements<Paragraph>(); //Prelevo la sezione Paragraph
-                    var document = wordDoc.MainDocumentPart.Document;
-
-                    var resMgr = new ResourceManager("VAPTTool.Language", Assembly.GetExecutingAssembly());
                     var paragraphs = body.Elements<Paragraph>();
 
                     var bookmarkStarts = body.Descendants<BookmarkStart>();
@@ -119,11 +112,11 @@ namespace NessusReport.wordReport
                             itemText.Text.Contains("Risultati")) //qui si intercetta il punto dove inserire la tabella
                         {
                             var para = paragraph.GetFirstChild<ParagraphProperties>();
-                            var WichToC = para?.ParagraphStyleId;
+                            var styleId = para?.ParagraphStyleId;
                             // Only table-of-contents entries, English or Italian style, are read,
                             // and only their first character, so chapter numbers above 9 are cut
                             // to one digit.
-                            if (WichToC != null && (WichToC.Val == "toc 1" || WichToC.Val == "Sommario1"))
+                            if (styleId != null && (styleId.Val == "toc 1" || styleId.Val == "Sommario1"))
                             {
                                 paraCurrentPosInTool = int.Parse(paragraph.InnerText.Substring(0, 1));
                             }
@@ -137,14 +130,10 @@ namespace NessusReport.wordReport
                             {
                                 maxTableElement = nmapScan.Count();
                                 itemText.Text = "";
-                                var tableNPropri =
-                                    new Table(); //istanzio la table del word open xml e gli assegnoo le proprietà necessarie
-                                tableNPropri
-                                    .tabPror(); // assegno le proprietà per le tabelle ai lavori di NMap alla proprietà di tableNpropri.
-                                tableNPropri =
+                                var nmapTable =
                                     AddTableNmap.InsertTableNmap(nmapScan, maxTableElement, sender,
                                         true); //aggiungo la tabella al word
-                                body.InsertBefore(tableNPropri, paragraph); // la inserisco nel body del documento
+                                body.InsertBefore(nmapTable, paragraph); // la inserisco nel body del documento
                             }
 
                         // Matches either the single text run or the whole paragraph text, because
@@ -240,8 +229,6 @@ namespace NessusReport.wordReport
                 // status message.
                 backgroundWorker.ReportProgress(100, reportName); // imposto la progress bar a 100% ed invio il nome del report al background worker di chiusura
             }
-
-            reportName = Utils.AddQuotesIfRequired(reportName);
         }
 
         /// <summary>

@@ -42,7 +42,7 @@ namespace NessusReport.NmapReport.TableHelper
 
 
             Table table = new Table();
-            TableStyler.tabPror(table);
+            TableStyler.AddTableProperties(table);
 
             TableRow tr = new TableRow();
 
