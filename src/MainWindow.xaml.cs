@@ -528,8 +528,7 @@ namespace NessusReport
         {
             try
             {
-                List<VulnerabilityList> VDic = VulnerabilityList.buildVulnerabilityListFromNessus(NessusPath,ActivityCode, sender, WebInfoCheck, isShowedInfo, InternalScan, VulnCachePath);
-                ICollection<VulnerabilityList> vuln = VDic;
+                List<VulnerabilityList> vulnerabilities = VulnerabilityList.buildVulnerabilityListFromNessus(NessusPath,ActivityCode, sender, WebInfoCheck, isShowedInfo, InternalScan, VulnCachePath);
                 Dictionary<string, List<VulnNmap>> NmapPorts = new Dictionary<string, List<VulnNmap>>();
                 // A .tmpl template is decrypted to a .docx with the same base name in the same
                 // folder, for example C:\T\rep.tmpl becomes C:\T\rep.docx. TemplatePath is then
@@ -548,7 +547,7 @@ namespace NessusReport
                 // The order here is region, country, site, city. It differs from the order of the
                 // text boxes on screen, and CreateOpenXMLXLS receives it positionally.
                 string[] Locations = { RegionName, CountryName, SiteName, CityName };
-                OpenXMLExcel.CreateOpenXMLXLS(VDic, VulnerabilityList.vulnerableSystems, TemplatePath, FileName, sender, SavePath, WebInfoCheck, Locations);
+                OpenXMLExcel.CreateOpenXMLXLS(vulnerabilities, VulnerabilityList.vulnerableSystems, TemplatePath, FileName, sender, SavePath, WebInfoCheck, Locations);
                 switch (Whichreport)
                 {
                     case "xls":
@@ -557,7 +556,7 @@ namespace NessusReport
                         NmapPorts = NmapXMLParse.ParseNmap(NmapSource);
                         goto default;
                     default:
-                        OpenXMLReport.CreateOpenXMLDoc(VDic, VulnerabilityList.vulnerableSystems, TemplatePath, NessusPath, ActivityCode, NmapPorts, sender, SavePath, IsNmapSelected);
+                        OpenXMLReport.CreateOpenXMLDoc(vulnerabilities, VulnerabilityList.vulnerableSystems, TemplatePath, NessusPath, ActivityCode, NmapPorts, sender, SavePath, IsNmapSelected);
                         break;
                 }
                 // e.Result holds either this localized success text or the caught exception. The
@@ -593,8 +592,6 @@ namespace NessusReport
         {
             alert.Close();
             Logger.Log(LogPath, e.Result.ToString());
-            // newPath is computed here and not used further in this handler.
-            string newPath = Utils.AddQuotesIfRequired(DocPath);
             // Success means the run ended without an exception and the last reported path exists
             // on disk, so a path left by an earlier run or by the workbook step counts for nothing.
             if (!(e.Result is Exception) && File.Exists(DocPath))
@@ -629,9 +626,7 @@ namespace NessusReport
         {
             try
             {
-                DataTable dtInfo = new DataTable();
                 DataTable info = ReadData2Xls.ExtractReportInfo(ExcelReportPath);
-                DataTable dtTable = new DataTable();
                 DataTable table = ReadData2Xls.ReadAsDataTable(ExcelReportPath);
                 // Each cell of the report-info sheet is scanned. A later matching cell overwrites
                 // values found in earlier ones.
@@ -661,7 +656,7 @@ namespace NessusReport
                 // The vulnerability list is rebuilt from the Excel rows rather than from a Nessus
                 // file. NessusPath and IsNmapSelected passed below keep whatever values the last
                 // Nessus run left.
-                List<VulnerabilityList> VDic = VulnerabilityList.BuildVulnerabilityListFromExcel(table, reportName, sender);
+                List<VulnerabilityList> vulnerabilities = VulnerabilityList.BuildVulnerabilityListFromExcel(table, reportName, sender);
                 // A .tmpl template is decrypted next to itself as in Worker_DoWork.
                 isCryptedTemplate = false;
                 if (Path.GetExtension(TemplatePath).Equals(".tmpl"))
@@ -671,11 +666,10 @@ namespace NessusReport
                     Encrypter.Decrypt(TemplatePath, decryptedPath);
                     TemplatePath = decryptedPath;
                 }
-                ICollection<VulnerabilityList> vuln = VDic;
                 // An empty port map is passed, so the Word document gets no Nmap data in this
                 // flow.
                 Dictionary<string, List<VulnNmap>> NmapPorts = new Dictionary<string, List<VulnNmap>>();
-                OpenXMLReport.CreateOpenXMLDoc(VDic, VulnerabilityList.vulnerableSystems, TemplatePath, NessusPath, ActivityCode, NmapPorts, sender, SavePath, IsNmapSelected);
+                OpenXMLReport.CreateOpenXMLDoc(vulnerabilities, VulnerabilityList.vulnerableSystems, TemplatePath, NessusPath, ActivityCode, NmapPorts, sender, SavePath, IsNmapSelected);
                 e.Result = (string)FindResource("ProcessComplete");
                 // The tables are disposed only on the success path.
                 info.Dispose();
@@ -706,8 +700,6 @@ namespace NessusReport
         {
             alert.Close();
             Logger.Log(LogPath, e.Result.ToString());
-            string newPath = Utils.AddQuotesIfRequired(DocPath);
-
             if (!(e.Result is Exception) && File.Exists(DocPath))
             {
                 txtStatBar.Text = (string)FindResource("StatBarFinish");
@@ -733,9 +725,7 @@ namespace NessusReport
         {
             try
             {
-                // The dictionary created here is replaced by the parser's result on the next line.
-                Dictionary<string, List<VulnNmap>> NmapPorts = new Dictionary<string, List<VulnNmap>>();
-                NmapPorts = NmapXMLParse.ParseNmap(NmapSource);
+                Dictionary<string, List<VulnNmap>> NmapPorts = NmapXMLParse.ParseNmap(NmapSource);
                 NmapCreator.NmapCreator.CreateNmapDoc(NmapPorts, sender, SavePath);
                 e.Result = (string)FindResource("ProcessComplete");
             }
@@ -757,8 +747,6 @@ namespace NessusReport
         {
             alert.Close();
             Logger.Log(LogPath, e.Result.ToString());
-            string newPath = Utils.AddQuotesIfRequired(DocPath);
-
             if (!(e.Result is Exception) && File.Exists(DocPath))
             {
                 txtStatBar.Text = (string)FindResource("StatBarFinish");

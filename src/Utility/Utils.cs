@@ -14,13 +14,5 @@ namespace NessusReport.Utility
             Application.Current.Dispatcher.Invoke(() =>
                 LocUtil.ApplyDictionary(Application.Current.Resources, Properties.Settings.Default.Language));
         }
-
-        /// <summary>
-        /// Quotes a path holding a space, e.g. C:\My Reports\a.docx becomes "C:\My Reports\a.docx".
-        /// </summary>
-        public static string AddQuotesIfRequired(string path)
-        {
-            return !string.IsNullOrEmpty(path) && path.Contains(" ") ? "\"" + path + "\"" : path;
-        }
     }
 }
