@@ -11,7 +11,7 @@ namespace NessusReport.Styler
 {
     internal static class DocStyler
     {
-        public static WdColor CovertWdColor(string inputColor)
+        public static WdColor ConvertWdColor(string inputColor)
         {
             // FromHtml accepts "#RRGGBB" hex codes and named colours; input it cannot parse throws
             // instead of returning a default.
@@ -19,8 +19,7 @@ namespace NessusReport.Styler
             // Word stores colours as BGR in one integer: red in the low byte, then green, then
             // blue. For example, "#FF8000" gives R=255, G=128, B=0, which is 255 + 0x100*128 =
             // 33023.
-            var wdColor = (WdColor)(color.R + 0x100 * color.G + 0x10000 * color.B);
-            return wdColor;
+            return (WdColor)(color.R + 0x100 * color.G + 0x10000 * color.B);
         }
 
         /// <summary>
@@ -28,7 +27,7 @@ namespace NessusReport.Styler
         /// AbstractNum and one NumberingInstance to the numbering part, creating that part if
         /// needed, so every heading gets its own numbering definition.
         /// </summary>
-        public static Paragraph ListPar(WordprocessingDocument document, VulnerabilityList vulnerabilities,
+        public static Paragraph ListPar(WordprocessingDocument document, VulnerabilityList vulnerability,
             int StartValue = 3, int start = 1)
         {
             Paragraph paragraph = new Paragraph()
@@ -118,7 +117,7 @@ namespace NessusReport.Styler
                     ParagraphStyleId = new ParagraphStyleId() {Val = "Titolo2"}
                 };
             paragraph.ParagraphProperties = paragraphProperties;
-            paragraph.AppendChild(new Run(new OpenXmlElement[] {new Text(vulnerabilities.PluginName)}));
+            paragraph.AppendChild(new Run(new OpenXmlElement[] {new Text(vulnerability.PluginName)}));
             return paragraph;
         }
 
@@ -128,7 +127,7 @@ namespace NessusReport.Styler
         /// least one instance. It adds its AbstractNum and the instance the paragraph refers to.
         /// </summary>
         public static Paragraph GeneratenumberingListTest(WordprocessingDocument document,
-            VulnerabilityList vulnerabilities, int StartValue = 3, int start = 1)
+            VulnerabilityList vulnerability, int StartValue = 3, int start = 1)
         {
             NumberingDefinitionsPart numberingPart = document.MainDocumentPart.NumberingDefinitionsPart;
             var numberingID = numberingPart.Numbering.Elements<AbstractNum>().Count() + 1;
@@ -164,8 +163,8 @@ namespace NessusReport.Styler
 
             // The new id is one more than the last instance's NumberID, not a count, so it still
             // holds when ids have gaps, as long as the last element carries the highest id.
-            var NUmibID = (int) numberingPart.Numbering.Elements<NumberingInstance>().Last().NumberID + 1;
-            NumberingId numberingId1 = new NumberingId() {Val =NUmibID};
+            var newNumberId = (int) numberingPart.Numbering.Elements<NumberingInstance>().Last().NumberID + 1;
+            NumberingId numberingId1 = new NumberingId() {Val =newNumberId};
 
             LevelText levelText1 = new LevelText() {Val = "%4."};
 
@@ -179,7 +178,7 @@ namespace NessusReport.Styler
             abstractNum1.Append(level1);
             numberingPart.Numbering.InsertAfter(abstractNum1, numberingPart.Numbering.Elements<AbstractNum>().LastOrDefault());
             numberingPart.Numbering.InsertAfter(new NumberingInstance(new AbstractNumId() {Val = numberingID},
-                new LevelOverride(startOverrideNumberingValue1) {LevelIndex = 1}) {NumberID = NUmibID}, numberingPart.Numbering.Elements<NumberingInstance>().Last());
+                new LevelOverride(startOverrideNumberingValue1) {LevelIndex = 1}) {NumberID = newNumberId}, numberingPart.Numbering.Elements<NumberingInstance>().Last());
 
             numberingProperties1.Append(numberingLevelReference1);
             numberingProperties1.Append(numberingId1);
@@ -206,9 +205,9 @@ namespace NessusReport.Styler
         /// may be newly created and empty.
         /// </summary>
         public static Paragraph GeneratenumberingList(this WordprocessingDocument document,
-            VulnerabilityList vulnerabilities, int StartValue = 3, int start = 1)
+            VulnerabilityList vulnerability, int StartValue = 3, int start = 1)
         {
-            Paragraph r = new Paragraph
+            Paragraph paragraph = new Paragraph
             {
                 RsidParagraphAddition = "005F3962",
                 RsidParagraphProperties = "00330DA9",
@@ -271,9 +270,9 @@ namespace NessusReport.Styler
             ParagraphProperties paragraphProperties =
                 new ParagraphProperties(new OpenXmlElement[] { numberingProperties1, spacingBetweenLines1 })
                 { ParagraphStyleId = new ParagraphStyleId() { Val = "Titolo2" } };
-            r.ParagraphProperties = paragraphProperties;
-            r.AppendChild(new Run(new OpenXmlElement[] { new Text(vulnerabilities.PluginName) }));
-            return r;
+            paragraph.ParagraphProperties = paragraphProperties;
+            paragraph.AppendChild(new Run(new OpenXmlElement[] { new Text(vulnerability.PluginName) }));
+            return paragraph;
         }
     }
 }
