@@ -57,11 +57,11 @@ namespace NessusReport.NmapReport.TableHelper
                 var rows = new TableRow[vulnerabilities[ip].Count()];
 
 
-                foreach (VulnNmap v in vulnerabilities[ip])
+                foreach (VulnNmap port in vulnerabilities[ip])
                 {
                     rows[elem] = new TableRow();
 
-                    AddTableNmap.AddNmapRow(table, rows[elem], new String[] { ip, "YES", v.protocolItem, v.portItem }, elem);
+                    AddTableNmap.AddNmapRow(table, rows[elem], new String[] { ip, "YES", port.protocolItem, port.portItem }, elem);
 
                     table.Append(rows[elem]);
                     elem++;
@@ -94,21 +94,21 @@ namespace NessusReport.NmapReport.TableHelper
 
 
         /// <summary>
-        /// intestazione needs at least four entries: host, ICMP, protocol and port. A value of 0
+        /// texts needs at least four entries: host, ICMP, protocol and port. A portIndex of 0
         /// starts a vertical merge in the host cell, and any other value continues the cell above,
         /// so each host's first row must pass 0.
         /// </summary>
-        public static TableRow AddNmapRow(Table table, TableRow tr, String[] intestazione, int value, Boolean toMerge = true)
+        public static TableRow AddNmapRow(Table table, TableRow tr, String[] texts, int portIndex, Boolean toMerge = true)
         {
-            TableCellProperties tcp4 = new TableCellProperties();
-            VerticalMerge vm3 = new VerticalMerge() { Val = MergedCellValues.Restart };
+            TableCellProperties restartProperties = new TableCellProperties();
+            VerticalMerge restartMerge = new VerticalMerge() { Val = MergedCellValues.Restart };
 
-            TableCellProperties tcp5 = new TableCellProperties();
-            VerticalMerge vm4 = new VerticalMerge() { Val = MergedCellValues.Continue };
+            TableCellProperties continueProperties = new TableCellProperties();
+            VerticalMerge continueMerge = new VerticalMerge() { Val = MergedCellValues.Continue };
 
 
-            tcp4.Append(vm3);
-            tcp5.Append(vm4);
+            restartProperties.Append(restartMerge);
+            continueProperties.Append(continueMerge);
 
             TableCell tc;
             TableCell tc1 = new TableCell();
@@ -116,27 +116,27 @@ namespace NessusReport.NmapReport.TableHelper
             TableCell tc3 = new TableCell();
 
 
-            if (value == 0)
+            if (portIndex == 0)
             {
                 tc = new TableCell();
-                tc.Append(tcp4);
-                tc.AppendChild(new Paragraph(new Run((new Text(intestazione[0])))));
+                tc.Append(restartProperties);
+                tc.AppendChild(new Paragraph(new Run((new Text(texts[0])))));
                 tr.AppendChild(tc);
             }
             else
             {
                 // A continued cell still holds the address text.
                 tc = new TableCell();
-                tc.Append(tcp5);
-                tc.AppendChild(new Paragraph(new Run((new Text(intestazione[0])))));
+                tc.Append(continueProperties);
+                tc.AppendChild(new Paragraph(new Run((new Text(texts[0])))));
                 tr.AppendChild(tc);
             }
 
 
 
-            tc1.AppendChild(new Paragraph(new Run((new Text(intestazione[1])))));
-            tc2.AppendChild(new Paragraph(new Run((new Text(intestazione[2])))));
-            tc3.AppendChild(new Paragraph(new Run((new Text(intestazione[3])))));
+            tc1.AppendChild(new Paragraph(new Run((new Text(texts[1])))));
+            tc2.AppendChild(new Paragraph(new Run((new Text(texts[2])))));
+            tc3.AppendChild(new Paragraph(new Run((new Text(texts[3])))));
 
             tr.Append(tc1);
             tr.Append(tc2);

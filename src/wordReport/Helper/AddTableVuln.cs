@@ -18,7 +18,7 @@ namespace NessusReport.wordReport.Helper
         private static string mediumColor = "#ffc000";
         private static string lowColor = "#ffff00";
         private static string infoColor = "#668cff";
-        public static Table InsertTableVuln(this Document doc, VulnerabilityList vulns)
+        public static Table InsertTableVuln(this Document doc, VulnerabilityList vuln)
         {
             Table table = new Table();
             // Border Size is in eighths of a point, so 1 means a hairline. A Pct width of 5000 is
@@ -35,28 +35,28 @@ namespace NessusReport.wordReport.Helper
             // The ID value row is bookmarked, which is what the summary hyperlinks target.
             AddVulnRow(table, tr1, new string[] { "ID", "", ""}, Blue, White, true, true, 3);
             TableRow tr2 = new TableRow();
-            AddVulnRow(table, tr2, new string[] { vulns.Id, "", "" }, White, Black, false, true, 3, false, false, null, doc, true);
+            AddVulnRow(table, tr2, new string[] { vuln.Id, "", "" }, White, Black, false, true, 3, false, false, null, doc, true);
            
             TableRow descriptionTitle = new TableRow();
             AddVulnRow(table, descriptionTitle, new string[] { "Descrizione", "", "" }, Blue, White, true, true, 3);
             TableRow description = new TableRow();
-            AddVulnRow(table, description, new string[] { vulns.Description, "", "" }, White, Black, false, true, 3);
+            AddVulnRow(table, description, new string[] { vuln.Description, "", "" }, White, Black, false, true, 3);
             TableRow severityTitle = new TableRow();
             // This row is not merged: severity, CVE and CVSS each take a column.
             AddVulnRow(table, severityTitle, new string[] { "Severity", "CVE", "CVSS" }, Blue, White, true, false, 3);
             TableRow severity = new TableRow();
             // Low is rendered in black bold text to contrast with the yellow fill. Every other
             // severity uses white bold text.
-            if (vulns.risk_factor_Enum.ToString().Equals("Low"))
-                AddVulnRow(table, severity, new string[] { vulns.risk_factor_Enum.ToString(), vulns.GetCveSet(), vulns.Cvss_base_score + " - " + vulns.Cvss_vector }, White, Black, false, false, 3, true, true);
+            if (vuln.risk_factor_Enum.ToString().Equals("Low"))
+                AddVulnRow(table, severity, new string[] { vuln.risk_factor_Enum.ToString(), vuln.GetCveSet(), vuln.Cvss_base_score + " - " + vuln.Cvss_vector }, White, Black, false, false, 3, true, true);
             else
-                AddVulnRow(table, severity, new string[] { vulns.risk_factor_Enum.ToString(), vulns.GetCveSet(), vulns.Cvss_base_score + " - " + vulns.Cvss_vector }, White, Black, false, false, 3, true);
+                AddVulnRow(table, severity, new string[] { vuln.risk_factor_Enum.ToString(), vuln.GetCveSet(), vuln.Cvss_base_score + " - " + vuln.Cvss_vector }, White, Black, false, false, 3, true);
             //colore delle cella a seconda del risk_factor
             Shading shading;
             TableCellProperties tableCellProperties = new TableCellProperties();
             // A risk value not listed here leaves the properties empty, so the cell keeps the
             // white fill.
-            switch (vulns.risk_factor_Enum)
+            switch (vuln.risk_factor_Enum)
             {
                 case Severity.Critical:
                     // Critical
@@ -91,14 +91,14 @@ namespace NessusReport.wordReport.Helper
             TableRow remediationTitle = new TableRow();
             AddVulnRow(table, remediationTitle, new string[] { "Remediation", "", "" }, Blue, White, true, true, 3);
             TableRow remediation = new TableRow();
-            AddVulnRow(table, remediation, new string[] { vulns.Solution, "", "" }, White, Black, false, true, 3);
+            AddVulnRow(table, remediation, new string[] { vuln.Solution, "", "" }, White, Black, false, true, 3);
             TableRow affectedMachineTitle = new TableRow();
             AddVulnRow(table, affectedMachineTitle, new string[] { "Affected Machine", "", "" }, Blue, White, true, true, 3);
             TableRow affectedMachine = new TableRow();
             var machineServices = new StringBuilder();
             // Each service goes on its own line so the split in AddVulnRow gives one paragraph per
             // service.
-            foreach (var item in vulns.getVulnerableServices())
+            foreach (var item in vuln.getVulnerableServices())
             {
                 machineServices.Append(item);
                 machineServices.Append(System.Environment.NewLine);
@@ -110,7 +110,7 @@ namespace NessusReport.wordReport.Helper
             TableRow evidences = new TableRow();
             // Evidence images are embedded in this cell, and their files are deleted as they are
             // inserted.
-            AddVulnRow(table, evidences, new string[] { vulns.Evidence, "", "" }, White, Black,false, true, 3, false, false, vulns.IMG, doc);
+            AddVulnRow(table, evidences, new string[] { vuln.Evidence, "", "" }, White, Black,false, true, 3, false, false, vuln.IMG, doc);
 
 
             // This order is the order the sections appear in the report.
@@ -202,13 +202,13 @@ namespace NessusReport.wordReport.Helper
 
         /// <summary>
         /// Fills tr with numCell cells but does not add it to table; the caller appends the row, so
-        /// the order of the caller's Append calls sets the row order. intestazione needs at least
+        /// the order of the caller's Append calls sets the row order. texts needs at least
         /// numCell entries, or indexing throws. When toMerge is true, only the first entry's text
         /// is visible, so callers pass "" for the others. Each cell gets at least one paragraph.
         /// For an empty entry this comes from the fallback below, because a Word table cell must
         /// contain a paragraph.
         /// </summary>
-        public static TableRow AddVulnRow(Table table, TableRow tr, string[] intestazione, string cellColor = White, string txtColor = Black, bool isBold = false, bool toMerge = true, int numCell = 3, bool firstRowisBold = false, bool isMediumLow = false, List<string> imageList = null, Document doc = null, bool isBookmarked = false, bool ishyperlink = false)
+        public static TableRow AddVulnRow(Table table, TableRow tr, string[] texts, string cellColor = White, string txtColor = Black, bool isBold = false, bool toMerge = true, int numCell = 3, bool firstCellIsBold = false, bool isLow = false, List<string> imageList = null, Document doc = null, bool isBookmarked = false, bool ishyperlink = false)
         {
             TableCell[] tableCell = new TableCell[numCell];
             TableCellProperties[] cellProperties = new TableCellProperties[numCell];
@@ -252,16 +252,16 @@ namespace NessusReport.wordReport.Helper
                 // Each line of the text becomes its own paragraph. Text joined with
                 // Environment.NewLine splits as "a\r\nb\r\n" -> "a\r", "b\r", "", and only the
                 // empty piece is dropped afterwards.
-                string[] inner = intestazione[j].Split('\n');
+                string[] inner = texts[j].Split('\n');
                 inner = removeNullFromArray(inner);
                 for (int k = 0; k < inner.Count(); k++)
                 {
                     // This only restyles column 0, such as the severity name, whatever j is. Low
-                    // (isMediumLow) gets black text because white text would be unreadable on the
+                    // (isLow) gets black text because white text would be unreadable on the
                     // yellow fill. Other severities get white text.
-                    if (firstRowisBold)
+                    if (firstCellIsBold)
                     {
-                        if (isMediumLow)
+                        if (isLow)
                         {
                             runProperties[0].Append(new OpenXmlElement[] { new Color { Val = Black }, new Bold { Val = true } });
                         }
@@ -325,9 +325,9 @@ namespace NessusReport.wordReport.Helper
                 // An empty entry produces no lines above, so this adds the empty paragraph the
                 // cell needs. The original runProperties is used directly here, since no clone was
                 // made for this cell.
-                if (intestazione[j].Equals(""))
+                if (texts[j].Equals(""))
                 {
-                    tableCell[j].Append(new OpenXmlElement[] { new Paragraph(new Run(new OpenXmlElement[] { runProperties[j], new Text(intestazione[j].ToString()) })) });
+                    tableCell[j].Append(new OpenXmlElement[] { new Paragraph(new Run(new OpenXmlElement[] { runProperties[j], new Text(texts[j].ToString()) })) });
                 }
 
 
