@@ -27,7 +27,6 @@ namespace NessusReport.NmapReport
         /// </summary>
         public static Dictionary<string, List<VulnNmap>> ParseNmap(String nmapSource)
         {
-            string xmlPath = nmapSource;
             String ip = "";
             String port;
             String state;
@@ -35,13 +34,13 @@ namespace NessusReport.NmapReport
             String product = "Unknown";
             // The six lists are parallel, with one entry per port. They are filled together and
             // read back by the same index below.
-            ArrayList itemSet = new ArrayList(), portState = new ArrayList(), ipAddressList = new ArrayList(), nameList = new ArrayList(), protocolList = new ArrayList(), productList = new ArrayList();
+            ArrayList portIdList = new ArrayList(), portState = new ArrayList(), ipAddressList = new ArrayList(), nameList = new ArrayList(), protocolList = new ArrayList(), productList = new ArrayList();
             List<VulnNmap> list;
             Dictionary<String, List<VulnNmap>> ret = new Dictionary<string, List<VulnNmap>>();
 
 
 
-            XElement xel = XElement.Load(xmlPath);
+            XElement xel = XElement.Load(nmapSource);
             // Re-parsing gives an XDocument whose Root is the file's top element, the one holding
             // the host elements.
             XDocument doc = XDocument.Parse(xel.ToString());
@@ -52,8 +51,8 @@ namespace NessusReport.NmapReport
 
                 // Only the first address element of a host is used, so its position in the file
                 // decides which address keys the host.
-                var add = host.Element("address");
-                ip = add.Attribute("addr").Value;
+                var address = host.Element("address");
+                ip = address.Attribute("addr").Value;
 
                 foreach (XElement ports in host.Elements("ports"))
                 {
@@ -103,7 +102,7 @@ namespace NessusReport.NmapReport
                         }
                         ipAddressList.Add(ip);
                         nameList.Add(service);
-                        itemSet.Add(port);
+                        portIdList.Add(port);
                         portState.Add(state);
                         protocolList.Add(protocol);
                         productList.Add(product);
@@ -120,7 +119,7 @@ namespace NessusReport.NmapReport
             {
 
                 var vuln = new VulnNmap();
-                vuln.portItem = itemSet[i].ToString();
+                vuln.portItem = portIdList[i].ToString();
                 vuln.protocolItem = protocolList[i].ToString();
                 vuln.nameItem = nameList[i].ToString();
                 vuln.productItem = productList[i].ToString();
@@ -131,7 +130,7 @@ namespace NessusReport.NmapReport
                     list = ret[ipAddressList[i].ToString()];
                     // Duplicates are judged by port number alone. A 53/udp after a 53/tcp on the
                     // same host is dropped, and the first one seen wins.
-                    if (list.Exists(x => x.portItem == itemSet[i].ToString()))
+                    if (list.Exists(x => x.portItem == portIdList[i].ToString()))
                     {
                         //skip
                     }
@@ -143,9 +142,9 @@ namespace NessusReport.NmapReport
                 }
                 else //altrimenti voglio aggiungere l'ip
                 {
-                    List<VulnNmap> t = new List<VulnNmap>();
-                    t.Add(vuln);
-                    ret.Add(ipAddressList[i].ToString(), t);
+                    List<VulnNmap> ports = new List<VulnNmap>();
+                    ports.Add(vuln);
+                    ret.Add(ipAddressList[i].ToString(), ports);
 
                 }
             }

@@ -24,13 +24,13 @@ namespace NessusReport.Replacer
         {
 
 
-            // Keywords and Enclosures pair up by index, so both arrays must keep the same length
+            // Keywords and Replacements pair up by index, so both arrays must keep the same length
             // and order.
             String[] Keywords = { "reportname", "is.today",  "activity.code" };
             
         // The date uses the current culture's short format, so another machine can print it
         // differently.
-        String[] Enclosures = { RptName, DateTime.Now.ToShortDateString() , ActivityCode};
+        String[] Replacements = { RptName, DateTime.Now.ToShortDateString() , ActivityCode};
 
             //fase di sostituzione delle tabelle
             List<Table> tableElements = wdDoc.MainDocumentPart.Document.Descendants<Table>().ToList();
@@ -65,11 +65,11 @@ namespace NessusReport.Replacer
                             {
                                 
                                 Run run = new Run();
-                                run.AppendChild(new Text(tc.InnerText.ToLower().Replace(Keywords[p], Enclosures[p])));
+                                run.AppendChild(new Text(tc.InnerText.ToLower().Replace(Keywords[p], Replacements[p])));
                                 tc.RemoveAllChildren<Paragraph>();
                                 tc.AppendChild(new Paragraph(run));
                                 
-                                Console.WriteLine("PlaceHolder " + Keywords[p] + " Sostituito con "+ Enclosures[p]);
+                                Console.WriteLine("PlaceHolder " + Keywords[p] + " Sostituito con "+ Replacements[p]);
                             }
                         }
 
@@ -85,7 +85,7 @@ namespace NessusReport.Replacer
 
 
                 // The texts are listed first, because a match empties their paragraph.
-                foreach (var text2 in headerPart.RootElement.Descendants<Text>().ToList())
+                foreach (var text in headerPart.RootElement.Descendants<Text>().ToList())
                 {
 
                     
@@ -94,7 +94,7 @@ namespace NessusReport.Replacer
                     // Parent.Parent of a Text is the element holding its run, usually the
                     // paragraph. That element is emptied and rebuilt, centered, with a single run;
                     // the other texts it held are then detached and skipped.
-                    if (text2.Parent.Parent?.InnerText.Contains("ReportName") == true)
+                    if (text.Parent.Parent?.InnerText.Contains("ReportName") == true)
                     {
 
                         ParagraphProperties paragraphProperties3 = new ParagraphProperties();
@@ -107,15 +107,15 @@ namespace NessusReport.Replacer
                         Console.WriteLine("Header sostituito ");
 
                         //pulisco il Paragraph
-                        var sdt = text2.Parent.Parent;
+                        var paragraph = text.Parent.Parent;
                         //aggiungo proprietà assente per allineamento
-                        sdt.RemoveAllChildren();
+                        paragraph.RemoveAllChildren();
 
-                        sdt.Append(paragraphProperties3);
+                        paragraph.Append(paragraphProperties3);
 
                         // Names starting with "RP" go in unchanged. Others get the activity code
                         // and a hyphen, so "A1" and "Scan" give "A1-Scan".
-                        var run3 = sdt.AppendChild(new Run());
+                        var run3 = paragraph.AppendChild(new Run());
                         //rimetto il testo del Placeholder ma modificato
                         if (RptName.StartsWith("RP"))
                         {
@@ -139,17 +139,17 @@ namespace NessusReport.Replacer
             {
 
 
-                foreach (var text1 in footerPart.RootElement.Descendants<Text>())
+                foreach (var text in footerPart.RootElement.Descendants<Text>())
                 {
                   
                     
                     // Only a placeholder inside a single Text element is found, and one split
                     // across runs stays as it is. The whole Text is lowercased along with the
                     // replacement.
-                    if (text1.InnerText.ToLower().Contains("is.today"))
+                    if (text.InnerText.ToLower().Contains("is.today"))
                     {
                         Console.WriteLine("Footer sostituito ");
-                        text1.Text = text1.Text.ToLower().Replace("is.today", DateTime.Now.ToShortDateString());
+                        text.Text = text.Text.ToLower().Replace("is.today", DateTime.Now.ToShortDateString());
                     }
                 }
 
